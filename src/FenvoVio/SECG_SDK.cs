@@ -252,7 +252,7 @@ namespace FenvoVio
         public static extern int SetECG2_27_Noise ( ECG2_27_NoiseFreq_E freq, double amp );
 
         [DllImport ( DllFilePath, CallingConvention = CallingConvention.Cdecl )]
-        public static extern ECG2_27_NoiseFreq_E SetECG2_27_Noise ( );
+        public static extern ECG2_27_NoiseFreq_E GetECG2_27_NoiseFreq ( );
 
         [DllImport ( DllFilePath, CallingConvention = CallingConvention.Cdecl )]
         public static extern double GetECG2_27_NoiseAmp ( );
